@@ -1,0 +1,12 @@
+namespace BrivoLin
+{
+    /// <summary>
+    /// The USB role, as the unit sends it under USB.MODE.
+    /// </summary>
+    public enum UsbMode
+    {
+        Auto,
+        Host,
+        Device
+    }
+}
