@@ -293,10 +293,10 @@ namespace BrivoLin
 
          //format command
          String command = "CMD=START&UNIT.ID=ALL" +
-                          $"&VW.MAX_ROWS={maxColumns}" +
-                          $"&VW.MAX_COLUMNS={maxRows}" +
-                          $"&VW.ROW={column}" +
-                          $"&VW.COLUMN={row}" +
+                          $"&VW.MAX_COLUMNS={maxColumns}" +
+                          $"&VW.MAX_ROWS={maxRows}" +
+                          $"&VW.COLUMN={column}" +
+                          $"&VW.ROW={row}" +
                           "&VW.ACTIVE=TRUE" +
                           "&CMD=END";
 
