@@ -138,13 +138,13 @@ namespace Stubs
 
                 if (queries.Count > 0)
                 {
-                    var keys = queries.Select(query => query[0] switch
+                    var keys = queries.SelectMany(query => query[0] switch
                     {
                         "QUERY.ALL" => this._settings.Keys.ToArray(),
                         "QUERY.VIDEO_TIMING" => new[] { "VIDEO.TIMING" },
                         "QUERY.AUDIO_INFO" => new[] { "AUDIO.INFO" },
                         _ => new[] { query[1] }
-                    }).SelectMany(key => key);
+                    });
                     var status = queries.All(query => query[0] == "QUERY.KEY") ? "SUCCESS_QUERY_X" : "SUCCESS_QUERY";
 
                     return string.Join("&", queries.Select(query => query[0] + "=" + query[1])
