@@ -1205,7 +1205,7 @@ namespace BrivoLin
          {
             // Continuations of this source run asynchronously, so completing it from the receive
             // handler does not run this method's remainder while the receive lock is held.
-            TaskCompletionSource<Boolean> getMessageTask = new(_cancelActivities.Token);
+            TaskCompletionSource<Boolean> getMessageTask = new(TaskCreationOptions.RunContinuationsAsynchronously);
 
             //set-up a timeout
             CancellationTokenSource resposneTimeoutSource = new(responseTimeout);

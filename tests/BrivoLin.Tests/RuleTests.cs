@@ -71,6 +71,10 @@ namespace BrivoLin.Tests
 
             var watch = Stopwatch.StartNew();
             Assert.False(await rig.Driver.SendCecCommand("a=b"));
+            // A caller that blocks right after a refused command must still get the next ack.
+#pragma warning disable xUnit1031
+            Assert.True(rig.Driver.SendIr("0000").Result);
+#pragma warning restore xUnit1031
             Assert.InRange(watch.ElapsedMilliseconds, 0, 1000);
 
             rig.Reply = _ => new string[0];
