@@ -960,8 +960,8 @@ namespace BrivoLin
                previousIndex = messageIndex;
             }
 
-            // Removal is capped at the current buffer length, because the buffer may have been
-            // cleared by a timeout or the reset timer while this pass ran.
+            // Removal is capped at the current buffer length. A timeout, the reset timer and a
+            // disconnect clear the buffer under this lock, so data appended meanwhile is kept.
             if (previousIndex >= _buffer.Length)
             {
                previousIndex = _buffer.Length;
@@ -1226,6 +1226,8 @@ namespace BrivoLin
             }
             catch (Exception e)
             {
+               ResponseReceived -= FindAcknowledgementResponse;
+
                if (_cancelActivities.IsCancellationRequested)
                {
                   return false;
@@ -1238,6 +1240,9 @@ namespace BrivoLin
             // Whichever finishes first wins; the timeout source keeps counting if the ack arrives
             // first.
             Task<Boolean> completedTask = await Task.WhenAny(messageTask, timeout.Task);
+            // Detached here too, so a handler left by a timeout or a disconnect does not take a
+            // later reply.
+            ResponseReceived -= FindAcknowledgementResponse;
 
             //if a disconnect happened, was cancelled, return
 
@@ -1251,8 +1256,11 @@ namespace BrivoLin
             {
                ClassLogger.Warning("[{Device}] Timed Out waiting for response on message {Message}", this, message);
                // On a timeout the buffer is cleared so a late or partial reply is not read as the
-               // ack of the next message.
-               _buffer.Clear();
+               // ack of the next message. The clear waits for a receive pass in progress.
+               lock (_receiveProcessLock)
+               {
+                  _buffer.Clear();
+               }
                return false;
             }
 
@@ -1370,7 +1378,10 @@ namespace BrivoLin
                // by StartPolling.
                StopPolling();
                StopGpioPoll();
-               _buffer.Clear();
+               lock (_receiveProcessLock)
+               {
+                  _buffer.Clear();
+               }
                _resetBufferTimer.Stop();
             }
          };
@@ -1389,7 +1400,10 @@ namespace BrivoLin
             }
 
             ClassLogger.Information("[{Device}]: Buffer Timer Elapsed. Buffer not empty. Clearing Buffer", this);
-            _buffer.Clear();
+            lock (_receiveProcessLock)
+            {
+               _buffer.Clear();
+            }
          };
       }
 
