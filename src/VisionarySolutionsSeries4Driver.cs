@@ -41,7 +41,7 @@ namespace BrivoLin
       private readonly ThreadSafeStringBuilder _buffer = new();
       private readonly Object _receiveProcessLock = new();
 
-      private readonly List<string> _commands = new()
+      private readonly List<string> _terminators = new()
       {
          BAD_COMMAND1, BAD_COMMAND2, BAD_STATUS, BAD_COMMAND3, QUERY_SUCCESS, QUERY_SUCCESS_X, COMMAND_SUCCESS
       };
@@ -880,7 +880,7 @@ namespace BrivoLin
          await SendQueryMessage("CMD=START&UNIT.ID=ALL&QUERY.ALL=TRUE&CMD=END\n");
       }
 
-      private void CommunicationDriverOnDataReceived(object c, DataReceivedEventArgs dataReceived)
+      private void CommunicationDriverOnDataReceived(object sender, DataReceivedEventArgs dataReceived)
       {
          // Data is appended before the lock is taken, so a chunk arriving while another is
          // processed still lands in the buffer and is handled by the next pass.
@@ -905,9 +905,9 @@ namespace BrivoLin
 
             // With no terminator yet the reply is incomplete and stays in the buffer untouched
             // until more data arrives.
-            List<int> commandsInMessage = FindIndexCommands(messageToProcess);
+            List<int> terminatorEnds = FindTerminatorEnds(messageToProcess);
 
-            if (commandsInMessage.Count == 0)
+            if (terminatorEnds.Count == 0)
             {
                ClassLogger.Debug("[{Device}]: Incomplete Message. Waiting for more", this);
                CheckBufferSize();
@@ -918,7 +918,7 @@ namespace BrivoLin
             // the text before the first terminator belongs to the first reply.
             int previousIndex = 0;
 
-            foreach (int messageIndex in commandsInMessage)
+            foreach (int messageIndex in terminatorEnds)
             {
                String processMessage = messageToProcess.Substring(previousIndex, messageIndex - previousIndex);
 
@@ -995,12 +995,12 @@ namespace BrivoLin
       /// patterns; they contain only letters, '=', '&amp;', ':', '-', '_', '.' and '\n', where '.'
       /// matches any character. A reply holding two terminators yields two offsets.
       /// </summary>
-      private List<int> FindIndexCommands(String message)
+      private List<int> FindTerminatorEnds(String message)
       {
-         List<int> commandsInMessage = _commands.SelectMany(s => Regex.Matches(message, s).Cast<Match>()
+         List<int> terminatorEnds = _terminators.SelectMany(s => Regex.Matches(message, s)
             .Select(match => match.Index + match.Length)).ToList();
-         commandsInMessage.Sort();
-         return commandsInMessage;
+         terminatorEnds.Sort();
+         return terminatorEnds;
       }
 
       /// <summary>
@@ -1053,7 +1053,7 @@ namespace BrivoLin
             String header = headerProperty[0];
             // Only the first two dot-separated parts are used, so "A.B.C" is stored under header
             // A, property B.
-            String property1 = headerProperty[1];
+            String propertyName = headerProperty[1];
             String value = datum[1];
 
             if (!propertiesParsed.ContainsKey(header))
@@ -1061,7 +1061,7 @@ namespace BrivoLin
                propertiesParsed.Add(header, new Dictionary<String, String>());
             }
 
-            propertiesParsed[header][property1] = value;
+            propertiesParsed[header][propertyName] = value;
          }
 
          //Query responds with alle categories
@@ -1208,10 +1208,10 @@ namespace BrivoLin
             TaskCompletionSource<Boolean> getMessageTask = new(TaskCreationOptions.RunContinuationsAsynchronously);
 
             //set-up a timeout
-            CancellationTokenSource resposneTimeoutSource = new(responseTimeout);
+            CancellationTokenSource responseTimeoutSource = new(responseTimeout);
             TaskCompletionSource<Boolean> timeout = new();
 
-            resposneTimeoutSource.Token.Register(() => timeout.SetResult(true));
+            responseTimeoutSource.Token.Register(() => timeout.SetResult(true));
 
             // The handler is attached before sending so an ack that arrives fast is not missed.
             ResponseReceived += FindAcknowledgementResponse;
