@@ -106,13 +106,13 @@ namespace BrivoLin.State
         /// Expects lines like "Sample Freq: 48000". Keys are matched exactly, including case and
         /// inner spaces.
         /// </summary>
-        internal bool ProcessNewData(string timing)
+        internal bool ProcessNewData(string audioInfo)
         {
             // Splits on "\n" only. Any trailing "\r" is removed later by Trim.
-            string[] timings = timing.Split(new[] { "\n" }, System.StringSplitOptions.None);
-            var timingDict = new Dictionary<string, string>();
+            string[] lines = audioInfo.Split(new[] { "\n" }, System.StringSplitOptions.None);
+            var audioInfoDict = new Dictionary<string, string>();
 
-            foreach (var item in timings)
+            foreach (var item in lines)
             {
                 // Splits only at the first colon, so a value such as "12:34" stays whole. Lines
                 // without a colon are skipped.
@@ -123,26 +123,26 @@ namespace BrivoLin.State
                     var key = keyValue[0].Trim();
                     var value = keyValue[1].Trim();
                     // When a key repeats, the later line wins.
-                    timingDict[key] = value;
+                    audioInfoDict[key] = value;
                 }
             }
 
-            if (timingDict.TryGetValue("State", out var state))
+            if (audioInfoDict.TryGetValue("State", out var state))
                 this.State = state.ParseBool();
 
-            if (timingDict.TryGetValue("Source", out var source))
+            if (audioInfoDict.TryGetValue("Source", out var source))
                 this.Source = source;
 
-            if (timingDict.TryGetValue("Type", out var type))
+            if (audioInfoDict.TryGetValue("Type", out var type))
                 this.Type = type;
 
-            if (timingDict.TryGetValue("Sample Freq", out var sampleFreq))
+            if (audioInfoDict.TryGetValue("Sample Freq", out var sampleFreq))
                 this.SampleFreq = sampleFreq;
 
-            if (timingDict.TryGetValue("Sample Size", out var sampleSize))
+            if (audioInfoDict.TryGetValue("Sample Size", out var sampleSize))
                 this.SampleSize = sampleSize;
 
-            if (timingDict.TryGetValue("Valid Ch", out var validChannels))
+            if (audioInfoDict.TryGetValue("Valid Ch", out var validChannels))
                 this.ValidChannels = validChannels;
 
             return this.ChangedSinceUpdate;
