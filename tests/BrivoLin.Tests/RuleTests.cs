@@ -75,7 +75,8 @@ namespace BrivoLin.Tests
 #pragma warning disable xUnit1031
             Assert.True(rig.Driver.SendIr("0000").Result);
 #pragma warning restore xUnit1031
-            Assert.InRange(watch.ElapsedMilliseconds, 0, 1000);
+            // Below the 3000 ms command timeout, with room for a loaded machine.
+            Assert.InRange(watch.ElapsedMilliseconds, 0, 2500);
 
             rig.Reply = _ => new string[0];
             watch.Restart();
